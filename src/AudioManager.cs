@@ -39,6 +39,12 @@ public class AudioManager : MonoBehaviour
     }
 }
 
+public enum MusicTitle
+{
+    TakingPicture,
+    VotingSession,
+}
+
 [System.Serializable]
 public class MusicByTitle
 {

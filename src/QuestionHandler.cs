@@ -67,7 +67,7 @@ public class QuestionHandler : MonoBehaviour
         }
         else
         {
-            gameManager.myRoom.currentState = Room.State.VoteTime;
+            gameManager.myRoom.currentState = (int)GameState.MakeVote;
         }
 
     }
