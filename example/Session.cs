@@ -57,15 +57,15 @@ public class Session
                 return $"opened scene {name}\n";
             case "type" when words.Length > 1:
                 TMP_InputField field = Find<TMP_InputField>(words[1], words.Length > 2 ? words[2].Split(' ')[0] : "");
-                if (field == null)
+                if (field == null || !field.gameObject.activeInHierarchy)
                 {
-                    return "no such field\n";
+                    return "no such field on screen\n";
                 }
                 field.text = rest.Contains(' ') ? rest.Substring(rest.IndexOf(' ') + 1) : "";
                 return "";
             case "tap" when words.Length > 2:
                 Button button = Find<Button>(words[1], rest);
-                if (button == null || !button.interactable)
+                if (button == null || !button.gameObject.activeInHierarchy || !button.interactable)
                 {
                     return $"{rest} can't be tapped now\n";
                 }
@@ -84,11 +84,11 @@ public class Session
     }
 
     /// <summary>
-    /// The named component on an active object of the scene.
+    /// The named component in the scene, on screen or not.
     /// </summary>
     public T Find<T>(string _scene, string _name) where T : Component
     {
-        return scenes.TryGetValue(_scene, out GameObject root) ? Tree(root).Where(x => x.activeInHierarchy && x.name == _name).Select(x => x.GetComponent<T>()).FirstOrDefault(x => x != null) : null;
+        return scenes.TryGetValue(_scene, out GameObject root) ? Tree(root).Where(x => x.name == _name).Select(x => x.GetComponent<T>()).FirstOrDefault(x => x != null) : null;
     }
 
     /// <summary>
@@ -131,8 +131,8 @@ public class Session
             {
                 string shown = item.GetComponent<TextMeshProUGUI>() is TextMeshProUGUI label ? $": {label.text.Trim().Replace("\n", " / ")}{Tint(label.color)}"
                     : item.GetComponent<TMP_InputField>() is TMP_InputField field ? $" (field): {field.text}"
-                    : item.GetComponent<Image>() is Image image ? $" (image{(image.sprite ? $" {image.sprite.texture.width}x{image.sprite.texture.height}" : "")}){Tint(image.color)}"
-                    : item.GetComponent<RawImage>() is RawImage picture ? $" (picture{(picture.texture ? $" {picture.texture.width}x{picture.texture.height}" : ", empty")})"
+                    : item.GetComponent<Image>() is Image image ? $" (image{(image.sprite ? Picture(image.sprite.texture) : "")}){Tint(image.color)}"
+                    : item.GetComponent<RawImage>() is RawImage picture ? $" (picture{(picture.texture ? Picture((Texture2D)picture.texture) : ", empty")})"
                     : null;
                 if (shown != null || item.GetComponent<Button>() != null)
                 {
@@ -143,6 +143,16 @@ public class Session
             }
         }
         return text.ToString();
+    }
+
+    /// <summary>
+    /// The size and a short fingerprint of the pixels, so that the same photo can be told apart on
+    /// the TV and the phones.
+    /// </summary>
+    static string Picture(Texture2D _texture)
+    {
+        int print = _texture.GetPixels32().Aggregate(17, (x, pixel) => x * 31 + pixel.r + 7 * pixel.g + 13 * pixel.b);
+        return $" {_texture.width}x{_texture.height} #{print & 0xffff:x4}";
     }
 
     static string Tint(Color _color)

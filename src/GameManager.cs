@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 /// <summary>
 /// Drives the pages from the synced room state. States: 0 reset, 1 waiting, 2 explanation, 3 taking
-/// pictures, 4 waiting for others, 5 voting.
+/// pictures, 4 waiting for others, 5 voting, 6 end screen.
 /// </summary>
 public class GameManager : MonoBehaviour
 {
@@ -303,7 +303,8 @@ public class GameManager : MonoBehaviour
 
     public void DisplayEndScreen()
     {
-
+        VotePicture.SetActive(false);
+        EndGame.SetActive(true);
     }
 
     void OnRoomUpdate(object sender, ValueChangedEventArgs e)
@@ -385,6 +386,9 @@ public class GameManager : MonoBehaviour
                     WaitingOtherPlayers.SetActive(false);
                     VotePicture.SetActive(true);
                 }
+                return;
+            case 6:
+                DisplayEndScreen();
                 return;
             default:
                 return;
@@ -478,8 +482,8 @@ public class GameManager : MonoBehaviour
 
     public void OnClickProposition(int propositionNumber)
     {
-        // Throws when voters is null, which is what a proposition with no votes reads as.
-        var vote = myRoom.questions[myRoom.currentQuestionId].propositions[propositionNumber].voters.ToList();
+        // A proposition with no votes reads back with null voters; the first vote starts the list.
+        var vote = myRoom.questions[myRoom.currentQuestionId].propositions[propositionNumber].voters?.ToList() ?? new List<string>();
         vote.Add(currentPlayer.id);
         // Writes the whole voter list, so two players voting at once can overwrite each other.
         myOnlineRoom.Child("questions").Child(myRoom.currentQuestionId.ToString()).Child("propositions").Child(propositionNumber.ToString()).Child("voters").SetValueAsync(vote);

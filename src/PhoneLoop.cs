@@ -80,7 +80,7 @@ public class PhoneLoop : MonoBehaviour
 
     [ContextMenu("Fake Player Connection")]
     private void FakePlayerConnection(){
-
+        ShowWaititngRoom();
     }
 
 }

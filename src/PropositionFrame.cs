@@ -25,6 +25,11 @@ public class PropositionFrame : MonoBehaviour
         Debug.Log("Initializing " + _proposition.owner.name + "'s proposition", this);
 
         proposition = _proposition;
+        currentVoters.Clear();
+        foreach (Transform sticker in playerGrid)
+        {
+            Destroy(sticker.gameObject);
+        }
 
         playerName.text = proposition.owner.name;
         

@@ -48,16 +48,15 @@ public class QuestionHandler : MonoBehaviour
 
     int GetPropRef(Player player)
     {
-        // Indexes the room's questions, not player2questions, so it relies on both using the same
-        // order; First throws if the player has no proposition.
-        return gameManager.myRoom.questions[currentQuestion -1].propositions.First(x => x.Value.owner.id == player.id).Key;
+        // First throws if the player has no proposition.
+        return gameManager.myRoom.questions[player2questions[currentQuestion -1].index].propositions.First(x => x.Value.owner.id == player.id).Key;
     }
 
     //Button
     #region Button Functions
     public void OnSubmitButton()
     { 
-        managers.GetComponent<StorageManager>().UploadPhoto(gameManager.myRoom.code, gameManager.currentPlayer.id, currentQuestion - 1, GetPropRef(gameManager.currentPlayer));
+        managers.GetComponent<StorageManager>().UploadPhoto(gameManager.myRoom.code, gameManager.currentPlayer.id, player2questions[currentQuestion - 1].index, GetPropRef(gameManager.currentPlayer));
         // Each player answers exactly two questions; after the second upload the room moves to
         // voting.
         if (currentQuestion < 2)

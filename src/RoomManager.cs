@@ -101,8 +101,8 @@ public class RoomManager : MonoBehaviour
                 {
                     bool hasProposed = true;
 
-                    // propositionsPerPlayers is filled from the same room snapshot as
-                    // propositionLabelsByID, so every active label key has an entry here.
+                    // propositionsPerPlayers is refreshed from each room update, and holds every
+                    // player of propositionLabelsByID.
                     if (propositionsPerPlayers[kvp.Key].Length < 2)
                         hasProposed = false;
                     else
@@ -438,6 +438,7 @@ public class RoomManager : MonoBehaviour
     private void CheckPlayersPropositions()
     {
         Debug.Log($"Check every Players Propositions");
+        propositionsPerPlayers = myRoom.GetOrderedPlayerList().ToDictionary(x => x.id, x => myRoom.GetPropositionsByPlayer(x).ToArray());
         // This flag starts at true and is cleared by any empty photoUrl, so it is true even when
         // there are no players.
         allPlayersHasProposedTwoPictures = true;

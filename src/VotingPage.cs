@@ -92,9 +92,6 @@ public class VotingPage : MonoBehaviour
 
         // This throws if there are no questions.
         currentQuestion = remainingQuestions.Dequeue();
-        // Players read currentQuestion to know which pair to vote on; only the first question is
-        // published here, and later dequeues in Update do not publish it.
-        roomRef.Child("currentQuestion").SetValueAsync(currentQuestion.index);
         ShowQuestion();
     }
 
@@ -102,6 +99,8 @@ public class VotingPage : MonoBehaviour
     private void ShowQuestion()
     {
         Debug.Log($"Show Question {currentQuestion.promptId}", this);
+        // Players read currentQuestionId to know which pair to vote on.
+        roomRef.Child("currentQuestionId").SetValueAsync(currentQuestion.index);
 
         Prompt prompt = promptList.GetPromptById(currentQuestion.promptId);
         currentPromptLabel.text = prompt.en;

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using Firebase.Database;
+using Newtonsoft.Json;
 using TMPro;
-using UnityEngine.UI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -58,10 +60,53 @@ static class Play
     public static string Join(this Session _session, string _name, string _code)
     {
         string phone = _session.Do("phone").Split(' ')[^1].Trim();
-        _session.Until(() => _session.Find<Button>(phone, "Join")?.interactable == true);
+        _session.Until(() => _session.Do($"show {phone}").Contains("HomeConnection"));
         _session.Do($"type {phone} Name {_name}");
         _session.Do($"type {phone} Code {_code}");
-        _session.Do($"tap {phone} Join");
+        _session.Until(() => _session.Do($"tap {phone} Join") == "");
+        _session.Until(() => _session.Do($"show {phone}").Contains("WaitingRoom"));
         return phone;
+    }
+
+    /// <summary>
+    /// Hosts a room with a short explanation, joins the names in order and taps Start on phone 1.
+    /// </summary>
+    public static string Start(this Session _session, params string[] _names)
+    {
+        string code = _session.Host();
+        _session.Find<RoomManager>("tv", "RoomManager").explanationTime = 0.2f;
+        foreach (string name in _names)
+        {
+            _session.Join(name, code);
+        }
+        _session.Until(() => _session.Text("tv", $"Player{_names.Length}") == _names[^1]);
+        _session.Until(() => _session.Do("tap 1 Start") == "");
+        return code;
+    }
+
+    /// <summary>
+    /// Each phone takes and sends its two photos, the second with the other camera.
+    /// </summary>
+    public static void SendPhotos(this Session _session, int _phones)
+    {
+        for (int i = 1; i <= _phones; i++)
+        {
+            _session.Until(() => _session.Do($"show {i}").Contains("TakePicture"));
+            foreach (string button in new[] { "Freeze", "Submit", "Switch", "Freeze", "Submit" })
+            {
+                Assert.Equal("", _session.Do($"tap {i} {button}"));
+                _session.Frame();
+            }
+        }
+    }
+
+    public static Room Room(string _code)
+    {
+        return JsonConvert.DeserializeObject<Room>(FirebaseDatabase.DefaultInstance.RootReference.Child("rooms").Child(_code).GetValueAsync().Result.GetRawJsonValue());
+    }
+
+    public static bool OnEveryPhone(this Session _session, string _page, int _phones)
+    {
+        return Enumerable.Range(1, _phones).All(x => _session.Do($"show {x}").Contains(_page));
     }
 }
