@@ -339,6 +339,9 @@ public class GameManager : MonoBehaviour
             case 0:
                 if (EndGame.activeInHierarchy)
                 {
+                    // Back on the join screen the phone stops following the room until it joins
+                    // again.
+                    myOnlineRoom.ValueChanged -= OnRoomUpdate;
                     EndGame.SetActive(false);
                     HomeConnection.SetActive(true);
                 }
@@ -455,8 +458,8 @@ public class GameManager : MonoBehaviour
         myRoom.currentState = 2;
         myRoom.questions = null;
         myRoom.currentQuestionId = 0;
-        // JsonUtility skips Dictionary fields, so players and questions are not in this write.
-        var jsonRoom = JsonUtility.ToJson(myRoom);
+        // JsonConvert writes the Dictionary fields, so the players stay and only the questions go.
+        var jsonRoom = JsonConvert.SerializeObject(myRoom);
         myOnlineRoom.SetRawJsonValueAsync(jsonRoom).ContinueWithOnMainThread(task => {
             if (task.IsFaulted)
             {

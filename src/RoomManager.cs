@@ -259,12 +259,13 @@ public class RoomManager : MonoBehaviour
             Debug.Log($"{waitingForPropositionsLabels[i].name} label should be {playerOrdered[i].name}");
         }
 
+        // Each round starts from its own room.
+        propositionsPerPlayers.Clear();
+        allPlayersHasProposedTwoPictures = false;
         foreach (Player player in myRoom.GetOrderedPlayerList())
         {
 
             List<Proposition> playerPropositions = myRoom.GetPropositionsByPlayer(player);
-            // Add throws if this state is entered twice in one session, since the dictionary is
-            // never cleared.
             propositionsPerPlayers.Add(player.id, playerPropositions.ToArray());
             Debug.Log($"registering propositions for player {player.name}");
         }
@@ -391,6 +392,13 @@ public class RoomManager : MonoBehaviour
     {
         switch (myRoom.currentState)
         {
+            case 0:
+                // New players: back to the waiting page with the same code, open for joining.
+                votingPage.gameObject.SetActive(false);
+                Start();
+                SendRoomState(GameState.WaitingOtherPlayersToConnect);
+                break;
+
             case (int)GameState.WaitingOtherPlayersToConnect:
                 Debug.Log("New State : WaitingForOtherPlayersToJoin");
                 break;
@@ -398,6 +406,8 @@ public class RoomManager : MonoBehaviour
             case (int)GameState.Explanation:
                 Debug.Log($"New State : {GameState.Explanation}");
                 waitingForPlayersPage.SetActive(false);
+                votingPage.gameObject.SetActive(false);
+                waitingForPropositionsPage.SetActive(false);
                 explanationPage.SetActive(true);
                 endOfExplanationDate = DateTime.Now.AddSeconds(explanationTime);
                 AudioManager.Instance.PlaySFX(counterSFX);

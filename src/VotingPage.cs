@@ -53,7 +53,7 @@ public class VotingPage : MonoBehaviour
             timerLabel.text = "0";
 
             // When the timer runs out the next question is shown; after the last one OnVoteEnded
-            // fires on every frame, because endOfTimer stays in the past.
+            // fires once.
             if (remainingQuestions.Count > 0)
             {
                 currentQuestion = remainingQuestions.Dequeue();
@@ -62,6 +62,7 @@ public class VotingPage : MonoBehaviour
             else
             {
                 OnVoteEnded?.Invoke();
+                endOfTimer = DateTime.MinValue;
             }
         }
     }

@@ -100,6 +100,18 @@ static class Play
         }
     }
 
+    /// <summary>
+    /// Plays a short round with the given names until every phone shows its end screen.
+    /// </summary>
+    public static string PlayToTheEnd(this Session _session, params string[] _names)
+    {
+        string code = _session.Start(_names);
+        _session.Find<VotingPage>("tv", "voting page").votingTime = 0.3f;
+        _session.SendPhotos(_names.Length);
+        _session.Until(() => _session.OnEveryPhone("EndGame", _names.Length));
+        return code;
+    }
+
     public static Room Room(string _code)
     {
         return JsonConvert.DeserializeObject<Room>(FirebaseDatabase.DefaultInstance.RootReference.Child("rooms").Child(_code).GetValueAsync().Result.GetRawJsonValue());

@@ -39,11 +39,7 @@ public class RoundTests
     [Fact]
     public void EveryPhoneShowsTheEndScreenAfterTheLastQuestion()
     {
-        Session session = Play.Open();
-        session.Start("Alice", "Bob");
-        session.Find<VotingPage>("tv", "voting page").votingTime = 0.3f;
-        session.SendPhotos(2);
-        session.Until(() => session.OnEveryPhone("EndGame", 2));
+        Play.Open().PlayToTheEnd("Alice", "Bob");
     }
 
     [Fact]
