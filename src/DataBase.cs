@@ -212,7 +212,9 @@ public class ArrayToDictionaryConverter<T> : JsonConverter<Dictionary<int, T>>
             return dict;
         }
 
-        // Any token other than an array, including null or an object, gives null.
+        // Any token other than an array, including null or an object, gives null; an object is
+        // skipped, so the reading goes on after it.
+        reader.Skip();
         return null;
     }
 

@@ -38,6 +38,15 @@ static class Play
         }
     }
 
+    /// <summary>
+    /// Runs frames for the given seconds, for what must not happen.
+    /// </summary>
+    public static void Wait(this Session _session, double _seconds = 0.3)
+    {
+        DateTime end = DateTime.Now.AddSeconds(_seconds);
+        _session.Until(() => DateTime.Now > end);
+    }
+
     public static string Text(this Session _session, string _scene, string _label)
     {
         return _session.Find<TextMeshProUGUI>(_scene, _label)?.text;
@@ -114,7 +123,7 @@ static class Play
 
     public static Room Room(string _code)
     {
-        return JsonConvert.DeserializeObject<Room>(FirebaseDatabase.DefaultInstance.RootReference.Child("rooms").Child(_code).GetValueAsync().Result.GetRawJsonValue());
+        return JsonConvert.DeserializeObject<Room>(FirebaseDatabase.DefaultInstance.RootReference.Child("rooms").Child(_code).GetValueAsync().Result.GetRawJsonValue() ?? "null");
     }
 
     public static bool OnEveryPhone(this Session _session, string _page, int _phones)

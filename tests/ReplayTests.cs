@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Xunit;
 
@@ -18,8 +17,7 @@ public class ReplayTests
         Assert.Contains("explanation page", session.Do("show tv"));
 
         session.Until(() => session.OnEveryPhone("TakePicture", 2));
-        DateTime settled = DateTime.Now.AddSeconds(0.5);
-        session.Until(() => DateTime.Now > settled);
+        session.Wait();
         Room room = Play.Room(code);
         Assert.Equal((int)GameState.MakeProposition, room.currentState);
         Assert.Equal(new[] { "Alice", "Bob" }, room.GetOrderedPlayerList().Select(x => x.name));
