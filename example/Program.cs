@@ -28,7 +28,7 @@ public static class Program
         DateTime resume = DateTime.MinValue;
         while (!FrameLoop.quitting)
         {
-            while (DateTime.Now >= resume && lines.TryTake(out string line))
+            while (!FrameLoop.quitting && DateTime.Now >= resume && lines.TryTake(out string line))
             {
                 if (line.StartsWith("wait ") && double.TryParse(line.Substring(5), out double seconds))
                 {
