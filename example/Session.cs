@@ -151,8 +151,8 @@ public class Session
     /// </summary>
     static string Picture(Texture2D _texture)
     {
-        int print = _texture.GetPixels32().Aggregate(17, (x, pixel) => x * 31 + pixel.r + 7 * pixel.g + 13 * pixel.b);
-        return $" {_texture.width}x{_texture.height} #{print & 0xffff:x4}";
+        byte[] print = System.Security.Cryptography.MD5.HashData(_texture.GetPixels32().SelectMany(x => new[] { x.r, x.g, x.b }).ToArray());
+        return $" {_texture.width}x{_texture.height} #{Convert.ToHexString(print, 0, 2).ToLower()}";
     }
 
     static string Tint(Color _color)
