@@ -27,6 +27,7 @@ public class CameraManager : MonoBehaviour
 
     void OnDisable()
     {
+        wTexture.Stop();
         wTexture = null;
     }
     void Start()
@@ -70,6 +71,7 @@ public class CameraManager : MonoBehaviour
             if ((wDevice.isFrontFacing && !device.isFrontFacing) || (!wDevice.isFrontFacing && device.isFrontFacing))
             {
                 wDevice = device;
+                wTexture.Stop();
                 wTexture = new WebCamTexture(wDevice.name);
                 WebcamResume();
                 return;

@@ -29,8 +29,9 @@ public class Player
     public Player(string _name)
     {
         id = Guid.NewGuid().ToString();
-        // OLE Automation date in local time: whole days, plus the time of day as a fraction.
-        creationDate = DateTime.Now.ToOADate();
+        // OLE Automation date in UTC, the same on every device: whole days, plus the time of day as
+        // a fraction.
+        creationDate = DateTime.UtcNow.ToOADate();
         SetName(_name);
     }
 
@@ -111,7 +112,7 @@ public class Room
     public Room(string _code)
     {
         code = _code;
-        creationDate = DateTime.Now.ToOADate();
+        creationDate = DateTime.UtcNow.ToOADate();
         players = new Dictionary<string, Player>();
         questions = new Dictionary<int, Question>();
         currentQuestionId = 0;
@@ -149,7 +150,7 @@ public class Room
 
         foreach (Question q in questions)
         {
-            List<Proposition> propsQuestion = new List<Proposition>(q.propositions.Values);
+            List<Proposition> propsQuestion = q.propositions?.Values.ToList() ?? new List<Proposition>();
             foreach (Proposition p in propsQuestion)
             {
                 // Throws when a proposition has no owner.
@@ -176,7 +177,7 @@ public class Room
         List<Proposition> propsQuestion = new List<Proposition>();
         foreach (Question q in new List<Question>(questions.Values))
         {
-            foreach (Proposition p in new List<Proposition>(q.propositions.Values))
+            foreach (Proposition p in q.propositions?.Values.ToList() ?? new List<Proposition>())
             {
                 if (p.owner.id == player.id)
                 {
@@ -192,7 +193,8 @@ public class Room
 
 /// <summary>
 /// Maps a JSON array to a Dictionary keyed by position. Writing goes back to an array in
-/// enumeration order and drops the keys, so gaps or non-zero-based keys are not kept.
+/// enumeration order and drops the keys, so gaps or non-zero-based keys are not kept. An object
+/// is read under its numbered keys.
 /// </summary>
 public class ArrayToDictionaryConverter<T> : JsonConverter<Dictionary<int, T>>
 {
@@ -212,9 +214,13 @@ public class ArrayToDictionaryConverter<T> : JsonConverter<Dictionary<int, T>>
             return dict;
         }
 
-        // Any token other than an array, including null or an object, gives null; an object is
-        // skipped, so the reading goes on after it.
-        reader.Skip();
+        // The database sends sparse numbered children as an object; any other token, including
+        // null, gives null.
+        if (reader.TokenType == JsonToken.StartObject)
+        {
+            return serializer.Deserialize<Dictionary<int, T>>(reader);
+        }
+
         return null;
     }
 

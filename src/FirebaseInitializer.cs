@@ -63,10 +63,10 @@ public class FirebaseInitializer : MonoBehaviour
 
     void AskForCameraAuthorizationForAndroid()
     {
-        // Requests the microphone permission only.
-        if (!Permission.HasUserAuthorizedPermission(Permission.Microphone))
+        // Requests the camera permission, which the photos need.
+        if (!Permission.HasUserAuthorizedPermission(Permission.Camera))
         {
-            Permission.RequestUserPermission(Permission.Microphone);
+            Permission.RequestUserPermission(Permission.Camera);
         }
     }
 }

@@ -107,8 +107,8 @@ public class GameManager : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        // myRoom is null until the first room snapshot arrives, and reading currentState before
-        // then throws.
+        // Until the first room snapshot arrives, myRoom is the empty Room that Unity's serializer
+        // gives the public field, in state 0.
         if (myRoom.currentState == 2)
         {
             if (endOfViewDate != DateTime.MinValue)
@@ -199,7 +199,11 @@ public class GameManager : MonoBehaviour
             else
             {
                 // Listens before writing our own entry, so the update that contains us is
-                // received.
+                // received; a room followed before stops being followed.
+                if (myOnlineRoom != null)
+                {
+                    myOnlineRoom.ValueChanged -= OnRoomUpdate;
+                }
                 myOnlineRoom = realtimeDB.Child("rooms").Child(_code);
                 myOnlineRoom.ValueChanged += OnRoomUpdate;
                 JoinRoom(() =>
@@ -224,13 +228,12 @@ public class GameManager : MonoBehaviour
             else if (task.IsCompleted)
             {
                 DataSnapshot snapshot = task.Result;
-                if (snapshot == null)
+                // An absent room still gives a snapshot, with no value.
+                if (snapshot == null || snapshot.Value == null)
                 {
                     callback_Room?.Invoke(null);
                     return;
                 }
-                // An absent room still gives a snapshot, with null raw JSON; FromJson then throws
-                // rather than returning null.
                 callback_Room?.Invoke(JsonUtility.FromJson<Room>(snapshot.GetRawJsonValue()));
             }
         });
@@ -355,11 +358,14 @@ public class GameManager : MonoBehaviour
                 {
                     EndGame.SetActive(false);
                 }
+                // Every client starts its own countdown when its explanation page opens, so later
+                // updates in this state do not restart it.
+                if (!BeforeStart.activeInHierarchy)
+                {
+                    endOfViewDate = DateTime.Now.AddSeconds(explanationTime);
+                }
                 WaitingRoom.SetActive(false);
                 BeforeStart.SetActive(true);
-                // Every client starts its own 4-second countdown from the moment it receives the
-                // update.
-                endOfViewDate = DateTime.Now.AddSeconds(4);
                 return;
             case 3:
                 // Only the page that came before moves on, so repeated updates do not restart the
@@ -412,8 +418,8 @@ public class GameManager : MonoBehaviour
     void CheckIfIAmTheFirst(List<Player> players)
     {
         var firstInListIsOurPlayer = false;
-        // A player alone in the room never gets the start button, and nothing here hides it again
-        // once it is shown.
+        // A player alone in the room never gets the start button, and it is hidden again when the
+        // player is no longer the first of two or more.
         if (players.Count > 1)
         {
             var order = players.OrderBy(x => x.creationDate);
@@ -424,10 +430,7 @@ public class GameManager : MonoBehaviour
             }
         }
 
-        if (firstInListIsOurPlayer)
-        {
-            submitStartGame.SetActive(true);
-        }
+        submitStartGame.SetActive(firstInListIsOurPlayer);
     }
 
     /// <summary>
@@ -485,10 +488,14 @@ public class GameManager : MonoBehaviour
 
     public void OnClickProposition(int propositionNumber)
     {
-        // A proposition with no votes reads back with null voters; the first vote starts the list.
-        var vote = myRoom.questions[myRoom.currentQuestionId].propositions[propositionNumber].voters?.ToList() ?? new List<string>();
-        vote.Add(currentPlayer.id);
-        // Writes the whole voter list, so two players voting at once can overwrite each other.
-        myOnlineRoom.Child("questions").Child(myRoom.currentQuestionId.ToString()).Child("propositions").Child(propositionNumber.ToString()).Child("voters").SetValueAsync(vote);
+        // The voter list is extended where it is stored, so two players voting at once both count;
+        // a proposition with no votes starts the list.
+        myOnlineRoom.Child("questions").Child(myRoom.currentQuestionId.ToString()).Child("propositions").Child(propositionNumber.ToString()).Child("voters").RunTransaction(data =>
+        {
+            List<object> vote = data.Value as List<object> ?? new List<object>();
+            vote.Add(currentPlayer.id);
+            data.Value = vote;
+            return TransactionResult.Success(data);
+        });
     }
 }

@@ -38,6 +38,11 @@ public class PromptListLoader : MonoBehaviour
         }
 
         db.Collection("prompts").GetSnapshotAsync().ContinueWithOnMainThread(task=> {
+            if (task.IsFaulted || task.IsCanceled)
+            {
+                Debug.LogException(task.Exception);
+                return;
+            }
             var QuerySnapshot = task.Result;
             // An empty result leaves the local list as it was rather than wiping it.
             if (QuerySnapshot.Count > 0) {
@@ -88,6 +93,11 @@ public class PromptListLoader : MonoBehaviour
     [ContextMenu("DELETE ALL Firestore")]
     void EraseFirestore(Action OnCleanComplete){
         db.Collection("prompts").GetSnapshotAsync().ContinueWithOnMainThread(task=> {
+            if (task.IsFaulted || task.IsCanceled)
+            {
+                Debug.LogException(task.Exception);
+                return;
+            }
             var QuerySnapshot = task.Result;
             if (QuerySnapshot.Count > 0) {
                 foreach (var document in QuerySnapshot.Documents)

@@ -135,6 +135,11 @@ public class RoomManager : MonoBehaviour
     //This is called by the host only
     private void OnApplicationQuit()
     {
+        // Before the room is created there is nothing to delete.
+        if (myRoom == null)
+        {
+            return;
+        }
         Debug.Log($"delete realtimeDB room {myRoom.code}");
 
         // The delete and its callback run after quit begins, so the callback may never fire;
@@ -525,9 +530,9 @@ public class RoomManager : MonoBehaviour
     {
         QueryRoomsInDatabase((onlineRooms) =>
         {
-            // Rooms older than one hour by local time are removed. creationDate is an OLE
-            // automation date, that is days as a double.
-            DateTime limit = DateTime.Now.AddHours(-1);
+            // Rooms older than one hour by UTC are removed. creationDate is an OLE automation
+            // date, that is days as a double.
+            DateTime limit = DateTime.UtcNow.AddHours(-1);
 
             foreach (var room in onlineRooms)
             {

@@ -75,7 +75,7 @@ public class StorageManager : MonoBehaviour
 
     public IEnumerator DownloadImage(string _url, System.Action<Texture> callback_OnTextureDownloaded)
     {
-        UnityWebRequest request = UnityWebRequestTexture.GetTexture(_url);
+        using UnityWebRequest request = UnityWebRequestTexture.GetTexture(_url);
         yield return request.SendWebRequest();
 
         if (request.result != UnityWebRequest.Result.Success)

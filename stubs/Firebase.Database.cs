@@ -50,6 +50,20 @@ namespace Firebase.Database
         public Task RemoveValueAsync() => Write(null);
 
         /// <summary>
+        /// Hands the value here to the function and writes the value it leaves, with no other write
+        /// between the two.
+        /// </summary>
+        public Task<DataSnapshot> RunTransaction(Func<MutableData, TransactionResult> _transaction)
+        {
+            lock (LocalData.gate)
+            {
+                MutableData data = _transaction(new MutableData { Value = Plain(ReadForm(At(LocalData.database, keys))) }).data;
+                SetValueAsync(data.Value);
+                return GetValueAsync();
+            }
+        }
+
+        /// <summary>
         /// Raised once on subscribing, then after each write that changes the value here; handlers
         /// run on the frame loop.
         /// </summary>
@@ -138,6 +152,16 @@ namespace Firebase.Database
         }
 
         /// <summary>
+        /// A value as the SDK hands it to a transaction: lists, dictionaries and plain values.
+        /// </summary>
+        static object Plain(JToken _value)
+        {
+            return _value is JArray array ? array.Select(Plain).ToList()
+                : _value is JObject node ? node.Properties().ToDictionary(x => x.Name, x => Plain(x.Value))
+                : (_value as JValue)?.Value;
+        }
+
+        /// <summary>
         /// What the database keeps: arrays become objects keyed by index, nulls and empty nodes go.
         /// </summary>
         static JToken Stored(JToken _value)
@@ -200,6 +224,18 @@ namespace Firebase.Database
         public object Value => value is JValue leaf ? leaf.Value : value;
 
         public string GetRawJsonValue() => value?.ToString(Formatting.None);
+    }
+
+    public class MutableData
+    {
+        public object Value { get; set; }
+    }
+
+    public class TransactionResult
+    {
+        internal MutableData data;
+
+        public static TransactionResult Success(MutableData _data) => new TransactionResult { data = _data };
     }
 
     public class ValueChangedEventArgs : EventArgs

@@ -6,7 +6,7 @@ namespace UnityEngine.Android
 {
     public struct Permission
     {
-        public const string Microphone = "android.permission.RECORD_AUDIO";
+        public const string Camera = "android.permission.CAMERA";
 
         static readonly HashSet<string> granted = new HashSet<string>();
 

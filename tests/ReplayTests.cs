@@ -36,7 +36,7 @@ public class ReplayTests
         Assert.DoesNotContain("voting page", session.Do("show tv"));
         Assert.Equal(code, session.Text("tv", "RoomCode"));
 
-        // Phone 1 still shows the Start it had; phone 2, the first to join now, gets it.
+        // Phone 2, the first to join now, gets Start, and phone 1 no longer has it.
         foreach (string phone in new[] { "2", "1" })
         {
             session.Do($"type {phone} Name Dan{phone}");

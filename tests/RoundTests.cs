@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -22,12 +24,16 @@ public class RoundTests
     public void AVoteShowsUnderItsPhotoAndTheNextQuestionStartsClean()
     {
         Session session = Play.Open();
-        session.Start("Alice", "Bob", "Carol");
+        string code = session.Start("Alice", "Bob", "Carol");
         session.Find<VotingPage>("tv", "voting page").votingTime = 3;
         session.SendPhotos(3);
-        session.Until(() => session.Do("tap 2 Vote0") == "");
+        // Two votes at once, each phone still without the other's.
+        session.Until(() => session.OnEveryPhone("VotePicture", 3));
+        session.Do("tap 2 Vote0");
+        session.Do("tap 3 Vote0");
         PropositionFrame frame = session.Find<PropositionFrame>("tv", "Proposition1");
-        session.Until(() => Stickers(frame) == "Bob" && frame.picture.texture);
+        session.Until(() => Stickers(frame) == "Bob,Carol" && frame.picture.texture);
+        Assert.Equal(2, Play.Room(code).questions[0].propositions[0].voters.Length);
 
         Texture first = frame.picture.texture;
         session.Until(() => frame.picture.texture != first);
@@ -39,7 +45,13 @@ public class RoundTests
     [Fact]
     public void EveryPhoneShowsTheEndScreenAfterTheLastQuestion()
     {
-        Play.Open().PlayToTheEnd("Alice", "Bob");
+        Session session = Play.Open();
+        session.PlayToTheEnd("Alice", "Bob");
+        // The TV ends the vote once, and then writes nothing more.
+        string database = Path.Combine(Firebase.LocalData.folder, "database.json");
+        DateTime written = File.GetLastWriteTimeUtc(database);
+        session.Wait();
+        Assert.Equal(written, File.GetLastWriteTimeUtc(database));
     }
 
     [Fact]

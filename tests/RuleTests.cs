@@ -14,12 +14,12 @@ public class RuleTests
     }
 
     [Fact]
-    public void NumberedChildrenReadFromAnArrayAndWriteBackAsOne()
+    public void NumberedChildrenReadFromAnArrayOrAnObjectAndWriteBackAsAnArray()
     {
         Question question = JsonConvert.DeserializeObject<Question>("{\"propositions\":[{\"photoUrl\":\"a\"},{\"photoUrl\":\"b\"}]}");
         Assert.Equal("a,b", string.Join(",", new[] { 0, 1 }.Select(x => question.propositions[x].photoUrl)));
         Assert.StartsWith("{\"index\":0,\"promptId\":null,\"propositions\":[{\"photoUrl\":\"a\"", JsonConvert.SerializeObject(question));
-        Assert.Null(JsonConvert.DeserializeObject<Question>("{\"propositions\":{\"0\":{\"photoUrl\":\"a\"}}}").propositions);
+        Assert.Equal("a", JsonConvert.DeserializeObject<Question>("{\"propositions\":{\"2\":{\"photoUrl\":\"a\"}}}").propositions[2].photoUrl);
     }
 
     [Fact]
@@ -28,6 +28,7 @@ public class RuleTests
         Player alice = new Player("Alice");
         Room room = new Room("0001");
         room.questions[0] = new Question { propositions = new Dictionary<int, Proposition> { [0] = new Proposition { owner = alice }, [1] = new Proposition { owner = alice } } };
+        room.questions[1] = new Question();
         Assert.Single(room.GetQuestionsByPlayer(alice));
     }
 

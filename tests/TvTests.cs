@@ -11,7 +11,7 @@ public class TvTests
     {
         string folder = Play.Folder();
         Directory.CreateDirectory(folder);
-        double old = DateTime.Now.AddHours(-2).ToOADate(), recent = DateTime.Now.AddMinutes(-10).ToOADate();
+        double old = DateTime.UtcNow.AddHours(-2).ToOADate(), recent = DateTime.UtcNow.AddMinutes(-10).ToOADate();
         File.WriteAllText(Path.Combine(folder, "database.json"), $"{{\"rooms\":{{\"0001\":{{\"code\":\"0001\",\"creationDate\":{old},\"currentState\":1}},\"0002\":{{\"code\":\"0002\",\"creationDate\":{recent},\"currentState\":1}}}}}}");
         Session session = Play.Open(folder);
         Assert.Matches(new Regex(@"^\d{4}$"), session.Host());
@@ -40,7 +40,7 @@ public class TvTests
     {
         string folder = Play.Folder();
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "database.json"), $"{{\"rooms\":{{\"0042\":{{\"code\":\"0042\",\"creationDate\":{DateTime.Now.ToOADate()},\"currentState\":1}}}}}}");
+        File.WriteAllText(Path.Combine(folder, "database.json"), $"{{\"rooms\":{{\"0042\":{{\"code\":\"0042\",\"creationDate\":{DateTime.UtcNow.ToOADate()},\"currentState\":1}}}}}}");
         Session session = Play.Open(folder);
         string code = session.Host();
         string photos = Path.Combine(folder, "storage", code);
