@@ -107,8 +107,8 @@ public class GameManager : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        // Until the first room snapshot arrives, myRoom is the empty Room that Unity's serializer
-        // gives the public field, in state 0.
+        // myRoom is null until the first room snapshot arrives, and reading currentState before
+        // then throws.
         if (myRoom.currentState == 2)
         {
             if (endOfViewDate != DateTime.MinValue)
@@ -199,7 +199,8 @@ public class GameManager : MonoBehaviour
             else
             {
                 // Listens before writing our own entry, so the update that contains us is
-                // received; a room followed before stops being followed.
+                // received.
+                // A room followed before stops being followed.
                 if (myOnlineRoom != null)
                 {
                     myOnlineRoom.ValueChanged -= OnRoomUpdate;
