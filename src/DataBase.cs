@@ -116,8 +116,7 @@ public class Room
         players = new Dictionary<string, Player>();
         questions = new Dictionary<int, Question>();
         currentQuestionId = 0;
-        // 1 is the waiting-room state in the screen switch in GameManager.
-        currentState = 1;
+        currentState = (int)GameState.WaitingOtherPlayersToConnect;
     }
 
     public Player GetPlayerById(string id)

@@ -109,7 +109,7 @@ public class GameManager : MonoBehaviour
     {
         // myRoom is null until the first room snapshot arrives, and reading currentState before
         // then throws.
-        if (myRoom.currentState == 2)
+        if (myRoom.currentState == (int)GameState.Explanation)
         {
             if (endOfViewDate != DateTime.MinValue)
             {
@@ -125,7 +125,7 @@ public class GameManager : MonoBehaviour
             }
         }
 
-        if (myRoom.currentState == 3)
+        if (myRoom.currentState == (int)GameState.MakeProposition)
         {
             if (endOfViewDate != DateTime.MinValue)
             {
@@ -140,7 +140,7 @@ public class GameManager : MonoBehaviour
             }
         }
 
-        if (myRoom.currentState == 5)
+        if (myRoom.currentState == (int)GameState.MakeVote)
         {
             if (endOfViewDate != DateTime.MinValue)
             {
@@ -209,7 +209,7 @@ public class GameManager : MonoBehaviour
                 myOnlineRoom.ValueChanged += OnRoomUpdate;
                 JoinRoom(() =>
                 {
-                    myRoom.currentState = 1;
+                    myRoom.currentState = (int)GameState.WaitingOtherPlayersToConnect;
                     players.Add(currentPlayer);
                     WaitingRoom.SetActive(true);
                     HomeConnection.SetActive(false);
@@ -266,14 +266,14 @@ public class GameManager : MonoBehaviour
     public void StartGame()
     {
         // Resets the local state to waiting before announcing the explanation state.
-        myRoom.SetPlayersAreReady(1);
+        myRoom.SetPlayersAreReady((int)GameState.WaitingOtherPlayersToConnect);
         Debug.Log(JsonUtility.ToJson(myRoom));
         try
         {
             SendCurrentState(GameState.Explanation, ()=>
             {
                 Debug.Log("start the game", this);
-                myRoom.currentState = 2;
+                myRoom.currentState = (int)GameState.Explanation;
                 WaitingRoom.SetActive(false);
                 BeforeStart.SetActive(true);
             });
@@ -350,11 +350,11 @@ public class GameManager : MonoBehaviour
                     HomeConnection.SetActive(true);
                 }
                 return;
-            case 1:
+            case (int)GameState.WaitingOtherPlayersToConnect:
                 CheckIfIAmTheFirst(myRoom.GetPlayerList());
                 UpdateDisplayedListUser(myRoom.GetPlayerList());
                 return;
-            case 2:
+            case (int)GameState.Explanation:
                 if (EndGame.activeInHierarchy)
                 {
                     EndGame.SetActive(false);
@@ -368,7 +368,7 @@ public class GameManager : MonoBehaviour
                 WaitingRoom.SetActive(false);
                 BeforeStart.SetActive(true);
                 return;
-            case 3:
+            case (int)GameState.MakeProposition:
                 // Only the page that came before moves on, so repeated updates do not restart the
                 // 60-second timer.
                 if (BeforeStart.activeInHierarchy)
@@ -385,7 +385,7 @@ public class GameManager : MonoBehaviour
                     WaitingOtherPlayers.SetActive(true);
                 }
                 return;
-            case 5:
+            case (int)GameState.MakeVote:
                 if (TakePicture.activeInHierarchy)
                 {
                     TakePicture.SetActive(false);
@@ -397,7 +397,7 @@ public class GameManager : MonoBehaviour
                     VotePicture.SetActive(true);
                 }
                 return;
-            case 6:
+            case (int)GameState.Score:
                 DisplayEndScreen();
                 return;
             default:
@@ -459,7 +459,7 @@ public class GameManager : MonoBehaviour
     }
     public void onClickSamePlayers()
     {
-        myRoom.currentState = 2;
+        myRoom.currentState = (int)GameState.Explanation;
         myRoom.questions = null;
         myRoom.currentQuestionId = 0;
         // JsonConvert writes the Dictionary fields, so the players stay and only the questions go.
