@@ -127,16 +127,12 @@ public class Room
 
     public List<Player> GetPlayerList()
     {
-        List<Player> tmp = new List<Player>(players.Values);
-        return tmp;
+        return new List<Player>(players.Values);
     }
 
     public List<Player> GetOrderedPlayerList()
     {
-        List<Player> tmp = new List<Player>(players.Values);
-        var order = tmp.OrderBy(x => x.creationDate);
-
-        return order.ToList();
+        return players.Values.OrderBy(x => x.creationDate).ToList();
     }
 
     /// <summary>
@@ -145,9 +141,8 @@ public class Room
     public List<Question> GetQuestionsByPlayer(Player player)
     {
         List<Question> questionsByPlayer = new List<Question>();
-        List<Question> questions = new List<Question>(this.questions.Values);
 
-        foreach (Question q in questions)
+        foreach (Question q in questions.Values)
         {
             List<Proposition> propsQuestion = q.propositions?.Values.ToList() ?? new List<Proposition>();
             foreach (Proposition p in propsQuestion)

@@ -113,8 +113,7 @@ public class GameManager : MonoBehaviour
         {
             if (endOfViewDate != DateTime.MinValue)
             {
-                DateTime currDate = DateTime.Now;
-                TimeSpan timeRemaining = endOfViewDate - currDate;
+                TimeSpan timeRemaining = endOfViewDate - DateTime.Now;
                 // Truncates toward zero, so the last second of the countdown displays as 0.
                 counterExplanation.text = ((int)timeRemaining.TotalSeconds).ToString("D1");
                 if (timeRemaining.TotalMilliseconds <= 0)
@@ -129,8 +128,7 @@ public class GameManager : MonoBehaviour
         {
             if (endOfViewDate != DateTime.MinValue)
             {
-                DateTime currDate = DateTime.Now;
-                TimeSpan timeRemaining = endOfViewDate - currDate;
+                TimeSpan timeRemaining = endOfViewDate - DateTime.Now;
                 counterMakeProposition.text = ((int)timeRemaining.TotalSeconds).ToString("D1");
                 if (timeRemaining.TotalMilliseconds <= 0)
                 {
@@ -144,8 +142,7 @@ public class GameManager : MonoBehaviour
         {
             if (endOfViewDate != DateTime.MinValue)
             {
-                DateTime currDate = DateTime.Now;
-                TimeSpan timeRemaining = endOfViewDate - currDate;
+                TimeSpan timeRemaining = endOfViewDate - DateTime.Now;
                 counterMakeProposition.text = ((int)timeRemaining.TotalSeconds).ToString("D1");
                 if (timeRemaining.TotalMilliseconds <= 0)
                 {
@@ -320,8 +317,6 @@ public class GameManager : MonoBehaviour
             {
                 if (e.Snapshot?.GetRawJsonValue() != null)
                 {
-                    var json = e.Snapshot.GetRawJsonValue();
-
                     // Newtonsoft is needed here so the array converters handle questions and
                     // propositions.
                     myRoom = JsonConvert.DeserializeObject<Room>(e.Snapshot.GetRawJsonValue());
@@ -423,8 +418,7 @@ public class GameManager : MonoBehaviour
         // player is no longer the first of two or more.
         if (players.Count > 1)
         {
-            var order = players.OrderBy(x => x.creationDate);
-            var list = order.ToList();
+            var list = players.OrderBy(x => x.creationDate).ToList();
             if (list[0].id == currentPlayer.id)
             {
                 firstInListIsOurPlayer = true;

@@ -343,7 +343,7 @@ public class RoomManager : MonoBehaviour
         Debug.Log("your room has been updated :\n" + rawJSONRoom);
 
         // The old state is read before myRoom is replaced, so transitions can be detected.
-        GameState oldState = (GameState)myRoom.currentState;
+        int oldState = myRoom.currentState;
 
         try
         {
@@ -358,7 +358,7 @@ public class RoomManager : MonoBehaviour
 
         // A transition runs only the entry actions; per-state refresh runs on later updates within
         // the same state.
-        if ((int)oldState != myRoom.currentState)
+        if (oldState != myRoom.currentState)
         {
             OnNewGameStateStarted();
         }
