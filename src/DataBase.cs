@@ -158,7 +158,7 @@ public class Room
         return questionsByPlayer;
     }
 
-    public void SetPlayersAreReady(int _state)
+    public void SetCurrentState(int _state)
     {
         currentState = _state;
     }

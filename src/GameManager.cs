@@ -263,7 +263,7 @@ public class GameManager : MonoBehaviour
     public void StartGame()
     {
         // Resets the local state to waiting before announcing the explanation state.
-        myRoom.SetPlayersAreReady((int)GameState.WaitingOtherPlayersToConnect);
+        myRoom.SetCurrentState((int)GameState.WaitingOtherPlayersToConnect);
         Debug.Log(JsonUtility.ToJson(myRoom));
         try
         {
@@ -431,7 +431,7 @@ public class GameManager : MonoBehaviour
     /// <summary>
     /// The callback runs only after the write succeeds.
     /// </summary>
-    public void SendCurrentState(GameState state, System.Action callback_oncCurrentStateSent)
+    public void SendCurrentState(GameState state, System.Action callback_OnCurrentStateSent)
     {
         myOnlineRoom.Child("currentState").SetValueAsync((int)state).ContinueWithOnMainThread(task =>
         {
@@ -441,7 +441,7 @@ public class GameManager : MonoBehaviour
                 return;
             }
 
-            callback_oncCurrentStateSent?.Invoke();
+            callback_OnCurrentStateSent?.Invoke();
         });
     }
 

@@ -47,14 +47,14 @@ public class StorageManager : MonoBehaviour
     public void UploadPhoto(string roomCode, string playerId, int question, int proposition)
     {
         // The bytes are JPEG even though the path ends in .png.
-        byte[] png = cameraManager.GetPhoto().EncodeToJPG();
+        byte[] jpg = cameraManager.GetPhoto().EncodeToJPG();
         var tempFileName = System.Guid.NewGuid().ToString();
         var root = "gs://YOUR_PROJECT_ID.appspot.com/";
         var path = roomCode + "/" + playerId + "/" + tempFileName + ".png";
 
         // ContinueWith is not bound to the main thread, so this callback must not touch Unity
         // objects.
-        storage.Child(path).PutBytesAsync(png).ContinueWith(task =>
+        storage.Child(path).PutBytesAsync(jpg).ContinueWith(task =>
         {
             if (task.IsFaulted || task.IsCanceled)
             {
